@@ -30,18 +30,18 @@ namespace SolnoBex
         {
             await Task.Delay(1500);
             pid = Process.GetCurrentProcess().Id;
-            String str = Process.GetCurrentProcess().ProcessName;
-            CreateLog("# Start: " + str);
+            string processName = Process.GetCurrentProcess().ProcessName;
+            CreateLog("# Start: " + processName);
 
             int i = 0;
 
             // The list always includes this process, so the first match is allowed; any second
             // match means another instance is running, and this one exits.
-            foreach (Process process in Process.GetProcessesByName(str))
+            foreach (Process process in Process.GetProcessesByName(processName))
             {
-                CreateLog("Process: " + process.ProcessName + ": " + str);
+                CreateLog("Process: " + process.ProcessName + ": " + processName);
 
-                if (process.ProcessName == str)
+                if (process.ProcessName == processName)
                 {
                     if (i == 0)
                     {
