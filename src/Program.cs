@@ -97,9 +97,9 @@ namespace SolnoBex
                 {
                     uint id;
                     GetWindowThreadProcessId(windowPtr, out id);
-                    using (var zeprocess = Process.GetProcessById((int)id))
+                    using (var owner = Process.GetProcessById((int)id))
                     {
-                        procname = zeprocess.ProcessName;
+                        procname = owner.ProcessName;
                     }
                 }
                 catch {}
