@@ -66,7 +66,7 @@ namespace SolnoBex
             {
                 // Closes any top-level window titled exactly "SelraTia", whichever process owns
                 // it; the owner's name is only looked up for the log.
-                Program.FindWindowClose("SelraTia");
+                FindWindowClose("SelraTia");
                 if (Process.GetProcessesByName("SelraTia").Length == 0)
                 {
                     CreateLog("Selratia is not running.");
